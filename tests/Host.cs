@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using Jotunn.Managers;
 using MegingjordProgression;
@@ -33,7 +35,23 @@ namespace MegingjordProgression.Tests
 
         public string ConfigFile => Path.Combine(ConfigFolder, "renvevan.megingjordprogression.cfg");
 
-        public void LoadGame() => PrefabManager.Instance.LoadVanillaPrefabs(VanillaPrefabs.Create());
+        // The game loads its prefabs; a test may first take some away or change them.
+        public void LoadGame(Action<List<GameObject>> change = null)
+        {
+            List<GameObject> prefabs = VanillaPrefabs.Create();
+            change?.Invoke(prefabs);
+            PrefabManager.Instance.LoadVanillaPrefabs(prefabs);
+        }
+
+        public static ItemDrop Item(string prefabName) =>
+            ItemManager.Instance.Items.Single(i => i.ItemPrefab.name == prefabName).ItemDrop;
+
+        public static SE_Stats Effect(string prefabName) => (SE_Stats)Item(prefabName).m_itemData.m_shared.m_equipStatusEffect;
+
+        // A recipe's requirements as "1 BeltStrength, 20 Iron, 10 DeerHide", or null when there is none.
+        public static string Recipe(string prefabName) =>
+            ItemManager.Instance.Recipes.Where(r => r.Recipe.Item == prefabName)
+                .Select(r => string.Join(", ", r.Recipe.Requirements.Select(q => q.Amount + " " + q.Item))).SingleOrDefault();
 
         public void Dispose()
         {
