@@ -119,7 +119,6 @@ namespace UnityEngine
         public int height { get; internal set; }
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
-        internal byte[] pixels;
     }
 
     public static class ImageConversion
@@ -139,7 +138,6 @@ namespace UnityEngine
             }
             tex.width = image.Width;
             tex.height = image.Height;
-            tex.pixels = image.Data;
             return true;
         }
     }
