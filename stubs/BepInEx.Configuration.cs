@@ -53,7 +53,8 @@ namespace BepInEx.Configuration
             {
                 try
                 {
-                    entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+                    // Kept without saving or raising SettingChanged: the Save below writes it once.
+                    entry.Keep((T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture));
                 }
                 catch (Exception exception) when (exception is FormatException || exception is InvalidCastException || exception is OverflowException)
                 {
@@ -132,14 +133,22 @@ namespace BepInEx.Configuration
             get => value;
             set
             {
-                AcceptableValueBase acceptable = Description.AcceptableValues;
-                T kept = acceptable == null ? value : (T)acceptable.Clamp(value, DefaultValue);
-                if (EqualityComparer<T>.Default.Equals(this.value, kept))
+                if (!Keep(value))
                     return;
-                this.value = kept;
                 ConfigFile.Save();
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
+        }
+
+        // Stores the value kept to the acceptable values; false when that leaves it unchanged.
+        internal bool Keep(T candidate)
+        {
+            AcceptableValueBase acceptable = Description.AcceptableValues;
+            T kept = acceptable == null ? candidate : (T)acceptable.Clamp(candidate, DefaultValue);
+            if (EqualityComparer<T>.Default.Equals(value, kept))
+                return false;
+            value = kept;
+            return true;
         }
 
         public override string SerializedValue =>
