@@ -649,11 +649,10 @@ namespace MegingjordProgression
                     itemDrop.m_itemData.m_shared.m_icons = new[] { icon };
 
                 bool mistlandsFrostBelt = prefabName == "MP_HaulerBeltT3" || prefabName == "MP_HaulerBeltT4";
-                bool mistlandsElementalBelt = mistlandsFrostBelt;
                 string tierWishboneDescription = mistlandsFrostBelt ? " Includes the Wishbone's detection effect for nearby hidden treasures and ore deposits." : string.Empty;
                 // The Frost sentence is appended to the text before it is used as both the tooltip
                 // and the item description.
-                string elementalResistanceDescription = mistlandsElementalBelt ? " Grants Frost resistance while equipped, preventing Cold and Freezing effects." : string.Empty;
+                string elementalResistanceDescription = mistlandsFrostBelt ? " Grants Frost resistance while equipped, preventing Cold and Freezing effects." : string.Empty;
                 string finalDescription = description + tierWishboneDescription + elementalResistanceDescription;
                 SE_Stats effect = ScriptableObject.CreateInstance<SE_Stats>();
                 effect.name = prefabName + "_Effect";
@@ -663,7 +662,7 @@ namespace MegingjordProgression
                 // speedBonus is already a fraction here, because the caller divided by 100.
                 effect.m_speedModifier = speedBonus;
                 // Tier 3 and Tier 4 only: Frost resistance.
-                if (mistlandsElementalBelt)
+                if (mistlandsFrostBelt)
                 {
                     // Hauler belts copy Frost resistance only; Fire resistance is applied to
                     // Fighter belts alone.
