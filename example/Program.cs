@@ -21,7 +21,7 @@ internal static class Program
         {
             ItemDrop.SharedData shared = item.ItemDrop.m_itemData.m_shared;
             var effect = (SE_Stats)shared.m_equipStatusEffect;
-            Sprite icon = shared.m_icons[0];
+            Sprite icon = item.ItemDrop.m_itemData.GetIcon();
             Console.WriteLine(item.ItemPrefab.name + ": " + shared.m_name);
             Console.WriteLine("  " + shared.m_description);
             Console.WriteLine("  carry +" + effect.m_addMaxCarryWeight + ", speed +" + effect.m_speedModifier + ", armour +" + effect.m_addArmor +

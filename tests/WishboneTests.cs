@@ -6,8 +6,7 @@ namespace MegingjordProgression.Tests
 {
     public class WishboneTests
     {
-        private static ItemDrop.ItemData Belt(string prefabName) =>
-            PrefabManager.Instance.GetPrefab(prefabName).GetComponent<ItemDrop>().m_itemData;
+        private static ItemDrop.ItemData Belt(string prefabName) => Host.Item(prefabName).m_itemData;
 
         private static StatusEffect WishboneEffect() =>
             PrefabManager.Instance.GetPrefab("Wishbone").GetComponent<ItemDrop>().m_itemData.m_shared.m_equipStatusEffect;
